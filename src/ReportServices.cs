@@ -14,7 +14,7 @@ namespace CYVIVEX.Interface.Module.SSRS.ReportServices
         public ExecutionHeader ExecutionHeaderValue;
 
         [SoapHeader("ExecutionHeaderValue", Direction = SoapHeaderDirection.Out)]
-        [SoapDocumentMethod(Ns + "/LoadReport", RequestNamespace = Ns, ResponseNamespace = Ns)]
+        [SoapDocumentMethod(Ns + "/LoadReport")]
         [return: XmlElement("executionInfo")]
         public ExecutionInfo LoadReport(string Report, string HistoryID)
         {
@@ -22,7 +22,7 @@ namespace CYVIVEX.Interface.Module.SSRS.ReportServices
         }
 
         [SoapHeader("ExecutionHeaderValue")]
-        [SoapDocumentMethod(Ns + "/SetExecutionParameters", RequestNamespace = Ns, ResponseNamespace = Ns)]
+        [SoapDocumentMethod(Ns + "/SetExecutionParameters")]
         [return: XmlElement("executionInfo")]
         public ExecutionInfo SetExecutionParameters(ParameterValue[] Parameters, string ParameterLanguage)
         {
@@ -30,8 +30,8 @@ namespace CYVIVEX.Interface.Module.SSRS.ReportServices
         }
 
         [SoapHeader("ExecutionHeaderValue")]
-        [SoapDocumentMethod(Ns + "/Render", RequestNamespace = Ns, ResponseNamespace = Ns)]
-        [return: XmlElement("Result", DataType = "base64Binary")]
+        [SoapDocumentMethod(Ns + "/Render")]
+        [return: XmlElement("Result")]
         public byte[] Render(string Format, string DeviceInfo, out string Extension, out string MimeType, out string Encoding, out Warning[] Warnings, out string[] StreamIds)
         {
             object[] results = Invoke("Render", new object[] { Format, DeviceInfo });
@@ -44,7 +44,7 @@ namespace CYVIVEX.Interface.Module.SSRS.ReportServices
         }
 
         [SoapHeader("ExecutionHeaderValue")]
-        [SoapDocumentMethod(Ns + "/GetExecutionInfo", RequestNamespace = Ns, ResponseNamespace = Ns)]
+        [SoapDocumentMethod(Ns + "/GetExecutionInfo")]
         [return: XmlElement("executionInfo")]
         public ExecutionInfo GetExecutionInfo()
         {
@@ -52,27 +52,22 @@ namespace CYVIVEX.Interface.Module.SSRS.ReportServices
         }
     }
 
-    [XmlType(Namespace = ReportExecutionService.Ns)]
-    [XmlRoot(Namespace = ReportExecutionService.Ns)]
     public class ExecutionHeader : SoapHeader
     {
         public string ExecutionID { get; set; }
     }
 
-    [XmlType(Namespace = ReportExecutionService.Ns)]
     public class ExecutionInfo
     {
         public DateTime ExecutionDateTime { get; set; }
     }
 
-    [XmlType(Namespace = ReportExecutionService.Ns)]
     public class ParameterValue
     {
         public string Name { get; set; }
         public string Value { get; set; }
     }
 
-    [XmlType(Namespace = ReportExecutionService.Ns)]
     public class Warning
     {
     }
