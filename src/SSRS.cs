@@ -103,9 +103,11 @@ namespace CYVIVEX.Interface.Module.SSRS
             string reportSourceFile = SsrsUtils.GetFilePath(targetDocument);
             string reportTargetExtension = Path.GetExtension(reportSourceFile);
 
-            return !string.IsNullOrEmpty(reportSourceFile)
+            bool rendered = !string.IsNullOrEmpty(reportSourceFile)
                 && Render(targetFormat, fileResult, parameters)
                 && targetDocument.Environment.FileSystem.CopyFile(fileResult, DocumentTypes.DATA, targetDocument.UID, reportTargetExtension, true);
+            File.Delete(fileResult);
+            return rendered;
         }
     }
 
@@ -185,7 +187,7 @@ namespace CYVIVEX.Interface.Module.SSRS
 
             foreach (KeyValuePair<string, string> parameter in parameters)
             {
-                urlParameters += "&" + parameter.Key + "=" + parameter.Value;
+                urlParameters += "&" + Uri.EscapeDataString(parameter.Key) + "=" + Uri.EscapeDataString(parameter.Value);
             }
             WebRequest request = WebRequest.Create(string.Format("{0}?{1}{2}&rs:Format={3}", ReportViewerUri, reportPath, urlParameters, renderType));
             request.Credentials = Credential;
@@ -240,9 +242,11 @@ namespace CYVIVEX.Interface.Module.SSRS
             string reportSourceFile = SsrsUtils.GetFilePath(document);
             string reportTargetExtension = System.IO.Path.GetExtension(reportSourceFile);
 
-            return !string.IsNullOrEmpty(reportSourceFile)
+            bool rendered = !string.IsNullOrEmpty(reportSourceFile)
                 && RenderDocument(reportPath, parameters, fileResult, renderType)
                 && document.Environment.FileSystem.CopyFile(fileResult, DocumentTypes.DATA, document.UID, reportTargetExtension);
+            File.Delete(fileResult);
+            return rendered;
         }
 
         public ServerReportRenderer(string reportViewerUri, ICredentials credential)

@@ -36,11 +36,11 @@ namespace CYVIVEX.Interface.Module.SSRS.Tests
 
     public class SSRSTests : IClassFixture<StubServer>
     {
-        const string Rendering = "/Sales/Monthly\nYear=2026\nRegion=North East\n";
+        const string Rendering = "/Sales/Monthly\nYear=2026\nRegion=North & East\n";
         static readonly List<KeyValuePair<string, string>> Parameters = new List<KeyValuePair<string, string>>
         {
             new KeyValuePair<string, string>("Year", "2026"),
-            new KeyValuePair<string, string>("Region", "North East")
+            new KeyValuePair<string, string>("Region", "North & East")
         };
         readonly StubServer server;
 
@@ -57,6 +57,8 @@ namespace CYVIVEX.Interface.Module.SSRS.Tests
             return new DocumentClass { UID = "42", Environment = new EnvironmentClass(new LocalFileSystem(root)), FullPath = "reports/remote.doc" };
         }
 
+        static int TempFiles() => Directory.GetFiles(Path.GetTempPath()).Length;
+
         [Fact]
         public void ReportRendersToFileOverSoap()
         {
@@ -69,6 +71,7 @@ namespace CYVIVEX.Interface.Module.SSRS.Tests
         [Fact]
         public void ReportRendersIntoDocumentAndOverwrites()
         {
+            int tempFiles = TempFiles();
             DocumentClass document = Document(out string root);
             document.IsLocalDoc = true;
             document.LocalFullPath = "reports/local.pdf";
@@ -79,6 +82,7 @@ namespace CYVIVEX.Interface.Module.SSRS.Tests
             Assert.Equal(Rendering, File.ReadAllText(target));
             document.LocalFullPath = null;
             Assert.False(SoapReport("/Sales/Monthly").Render("PDF", document, Parameters));
+            Assert.Equal(tempFiles, TempFiles());
         }
 
         [Fact]
@@ -97,11 +101,13 @@ namespace CYVIVEX.Interface.Module.SSRS.Tests
         [Fact]
         public void RendererRendersIntoDocumentWithoutOverwrite()
         {
+            int tempFiles = TempFiles();
             DocumentClass document = Document(out string root);
             var renderer = new ServerReportRenderer(server.Url + "/ReportServer", null);
             Assert.True(renderer.RenderDocument("/Sales/Monthly", Parameters, document));
             Assert.Equal(Rendering, File.ReadAllText(Path.Combine(root, "DATA", "42.doc")));
             Assert.False(renderer.RenderDocument("/Sales/Monthly", Parameters, document));
+            Assert.Equal(tempFiles, TempFiles());
         }
     }
 }
