@@ -36,7 +36,7 @@ namespace CYVIVEX.Interface.Module.SSRS
             rs.Timeout = -1;
 
             byte[] result = null;
-            string reportPath = null;
+            string historyID = null;
             string encoding = "<DeviceInfo><Toolbar>False</Toolbar></DeviceInfo>";
             ParameterValue[] ssrsParameters = null;
             string mimeType;
@@ -64,7 +64,7 @@ namespace CYVIVEX.Interface.Module.SSRS
             execHeader = new ExecutionHeader();
             rs.ExecutionHeaderValue = execHeader;
 
-            execInfo = rs.LoadReport(ReportPath, reportPath);
+            execInfo = rs.LoadReport(ReportPath, historyID);
             if (ssrsParameters != null) {
                 rs.SetExecutionParameters(ssrsParameters, "en-us");
             }
