@@ -238,9 +238,9 @@ namespace CYVIVEX.Interface.Module.SSRS
 
         public bool RenderDocument(string reportPath, List<KeyValuePair<string, string>> parameters, DocumentClass document, RenderFileType renderType = RenderFileType.PDF)
         {
-            string fileResult = System.IO.Path.GetTempFileName();
+            string fileResult = Path.GetTempFileName();
             string reportSourceFile = SsrsUtils.GetFilePath(document);
-            string reportTargetExtension = System.IO.Path.GetExtension(reportSourceFile);
+            string reportTargetExtension = Path.GetExtension(reportSourceFile);
 
             bool rendered = !string.IsNullOrEmpty(reportSourceFile)
                 && RenderDocument(reportPath, parameters, fileResult, renderType)
