@@ -44,7 +44,6 @@ namespace CYVIVEX.Interface.Module.SSRS
             Warning[] warnings;
             string[] streamIDs;
             ExecutionInfo execInfo;
-            ExecutionHeader execHeader;
 
             if (parameters != null)
             {
@@ -58,11 +57,7 @@ namespace CYVIVEX.Interface.Module.SSRS
                 }
             }
 
-            warnings = null;
-            streamIDs = null;
-            execInfo = new ExecutionInfo();
-            execHeader = new ExecutionHeader();
-            rs.ExecutionHeaderValue = execHeader;
+            rs.ExecutionHeaderValue = new ExecutionHeader();
 
             execInfo = rs.LoadReport(ReportPath, historyID);
             if (ssrsParameters != null) {
