@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Reflection;
+using System.Threading;
 using System.Web.Services.Protocols;
 using CYVIVEX.Compiler;
 using CYVIVEX.Document;
@@ -33,7 +34,7 @@ namespace CYVIVEX.Interface.Module.SSRS
             rs.Credentials = this.Credentials;
 
             rs.Url = this.ServerURL;
-            rs.Timeout = -1;
+            rs.Timeout = Timeout.Infinite;
 
             byte[] result = null;
             string historyID = null;
